@@ -2527,7 +2527,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
             try
             {
                 // iterate through all claim sets to find claims we are interested in
-                AuthorizationContext auth = ServiceSecurityContext.Current.AuthorizationContext;
+                AuthorizationContext auth = OperationContext.Current.ServiceSecurityContext.AuthorizationContext;
                 // This returns the first CurrentDomain claim found in any claim set, or null when
                 // none exists.
                 foreach (ClaimSet claimSet in auth.ClaimSets)
@@ -2552,7 +2552,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
             try
             {
                 // iterate through all claim sets to find claims we are interested in
-                AuthorizationContext auth = ServiceSecurityContext.Current.AuthorizationContext;
+                AuthorizationContext auth = OperationContext.Current.ServiceSecurityContext.AuthorizationContext;
                 // The caller counts as a super user if a SuperUser claim is present at all; the
                 // claim's value is not checked.
                 foreach (ClaimSet claimSet in auth.ClaimSets)
@@ -3395,7 +3395,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 {
 
                     // Each group is resolved against the machine or its own domain, using the
-                    // group's FullName as the SAM name. Lookup errors make the group be skipped.
+                    // group's Name as the SAM name. Lookup errors make the group be skipped.
                     if (group.Domain.Equals(machineName, StringComparison.InvariantCultureIgnoreCase) ||
                         group.Domain.Equals("local", StringComparison.InvariantCultureIgnoreCase))
                         principalContext = new PrincipalContext(ContextType.Machine);
@@ -3405,7 +3405,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                     try
                     {
                         groupPrincipal = GroupPrincipal.FindByIdentity(principalContext,
-                                                                           IdentityType.SamAccountName, group.FullName);
+                                                                           IdentityType.SamAccountName, group.Name);
                     }
 
                     catch
