@@ -3,7 +3,6 @@ using System.Collections;
 using MinoTia.Tracing;
 using Lagash.Xacml.Core;
 using Lagash.Xacml.Core.Policy;
-using Lagash.Xacml.Core.Referral;
 
 namespace MinoTia.Security.Authorization.AuthorizationSender
 {
@@ -532,7 +531,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSender
         /// The policy target restricts only resources; subjects and actions are left open. The
         /// description is null.
         /// </summary>
-        public static PolicyElementReadWrite CreatePolicyResource(string policyId, int attributesPerResource, string[] resourceAttributes)
+        public static PolicyElementReadWrite CreatePolicyResource(string policyId, int attributesPerResource, params string[] resourceAttributes)
         {
             DateTime start = DateTime.UtcNow;
             if (IWTrace.IsEntryEnabled)
@@ -552,7 +551,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSender
         /// <summary>
         /// The policy target restricts only subjects; resources and actions are left open.
         /// </summary>
-        public static PolicyElementReadWrite CreatePolicySubject(string policyId, int attributesPerSubject, string[] subjectAttributes)
+        public static PolicyElementReadWrite CreatePolicySubject(string policyId, int attributesPerSubject, params string[] subjectAttributes)
         {
             DateTime start = DateTime.UtcNow;
             if (IWTrace.IsEntryEnabled)
@@ -572,7 +571,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSender
         /// <summary>
         /// The policy target restricts only actions; resources and subjects are left open.
         /// </summary>
-        public static PolicyElementReadWrite CreatePolicyAction(string policyId, int attributesPerAction, string[] actionAttributes)
+        public static PolicyElementReadWrite CreatePolicyAction(string policyId, int attributesPerAction, params string[] actionAttributes)
         {
             DateTime start = DateTime.UtcNow;
             if (IWTrace.IsEntryEnabled)
