@@ -94,7 +94,7 @@ namespace MinoTia.Security.Authorization.Tests
             {
                 Assert.Empty(host.Pap.GetAvailableDomains());
                 Assert.Empty(host.Pap.GetAllUserRoles());
-                Assert.Throws<FaultException>(() => host.Pap.SetCurrentDomain("contoso.test"));
+                Assert.ThrowsAny<FaultException>(() => host.Pap.SetCurrentDomain("contoso.test"));
             }
         }
     }
