@@ -8,7 +8,6 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
     /// summary Role and its properties, with the ids of the operations and tasks it is granted.
     /// </summary>
     [DataContract]
-    [KnownType(typeof(MappedRole))]
     public class Role : DefinitionBase
     {
         private List<String> _Permissions = new List<String>();
