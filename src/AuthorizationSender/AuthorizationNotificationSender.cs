@@ -36,10 +36,9 @@ namespace MinoTia.Security.Authorization.AuthorizationSender
 
         /// <summary>
         /// Writes doc as XACML and sends it as a one-way SOAP 1.1 message, the Policy element being
-        /// the body, to the NotifyTo address of every subscription of the manager of config (null:
-        /// the configuration of the service handling the call on this thread). A subscriber that
-        /// cannot be reached is logged and skipped, so the others still get the document and the
-        /// caller's change stands.
+        /// the body, to the NotifyTo address of every subscription of the manager of config. A
+        /// subscriber that cannot be reached is logged and skipped, so the others still get the
+        /// document and the caller's change stands.
         /// </summary>
         public static void Notify(PolicyDocumentReadWrite doc, System.Configuration.Configuration config)
         {
@@ -47,8 +46,6 @@ namespace MinoTia.Security.Authorization.AuthorizationSender
             if (IWTrace.IsEntryEnabled) IWTrace.Entry(MethodBase.GetCurrentMethod(), startTime);
             try
             {
-                if (config == null)
-                    config = Minotia.Configuration.ConfigurationManager.GetCurrentServiceConfiguration();
                 StringBuilder xml = new StringBuilder();
                 using (XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { OmitXmlDeclaration = true }))
                     doc.WriteDocument(writer);

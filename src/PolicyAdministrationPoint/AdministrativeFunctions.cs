@@ -491,28 +491,32 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                         cmd.Parameters.Clear();
                         cmd.Connection = cn;
                         cmd.CommandType = CommandType.Text;
-                        // The policy lookup filters on action and role only; the resourceId
-                        // argument plays no part in it. If several rows match, the first one is
-                        // taken.
+                        // The policy lookup filters on resource, action and role; a one-part
+                        // resource id takes the DefaultResourceRoot, as in GetPolicyId. If several
+                        // rows match, the first one is taken.
                         cmd.CommandText = @"
                     select POLICY_ID from ROLE_POLICY where POLICY_ID in 
                     (
-                    select ID from POLICY where ACTION_ID = @ACTION_ID) AND ROLE_ID = @ROLE_ID";
+                    select ID from POLICY where ACTION_ID = @ACTION_ID AND RESOURCE_ID in
+                    (select ID from RESOURCE where ROOT = @RESOURCE_ROOT AND EXTENSION = @RESOURCE_EXTENSION)) AND ROLE_ID = @ROLE_ID";
                         cmd.Parameters.Add("@ACTION_ID", SqlDbType.UniqueIdentifier);
                         cmd.Parameters.Add("@ROLE_ID", SqlDbType.UniqueIdentifier);
+                        cmd.Parameters.Add("@RESOURCE_ROOT", SqlDbType.NVarChar, 250);
+                        cmd.Parameters.Add("@RESOURCE_EXTENSION", SqlDbType.NVarChar, 250);
                         cmd.Parameters["@ACTION_ID"].Value = new Guid(actionGuid);
                         cmd.Parameters["@ROLE_ID"].Value = new Guid(roleId);
+                        string[] resId = resourceId.Split('|');
+                        cmd.Parameters["@RESOURCE_ROOT"].Value = resId.Length == 1 ? ConfigurationManager.AppSettings["DefaultResourceRoot"] : resId[0];
+                        cmd.Parameters["@RESOURCE_EXTENSION"].Value = resId.Length == 1 ? resId[0] : resId[1];
 
                         using (SqlDataReader r = cmd.ExecuteReader())
                         {
-                            r.Read();
-                            pid = r.GetGuid(0).ToString();
+                            if (r.Read())
+                                pid = r.GetGuid(0).ToString();
                         }                        
                     }
                 }
 
-                // The resource id appears only in this trace message and in the notification
-                // below.
                 if (string.IsNullOrEmpty(pid))
                 {
                     Trace.WriteLine("Policy having Resource=" + resourceId + " and Action=" + actionId + " not found.");
@@ -1128,7 +1132,9 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 // the joined subqueries would collide.
                 string innerInnerText = @"(SELECT ACTION_ID FROM ACTION_GROUP WHERE GROUP_ID = {0}) 
                             AS {1} ON a.ACTION_ID = {1}.ACTION_ID";
-                string commandText = "";
+                // A single role is joined with itself, so its own actions come back; with more
+                // roles the loop below replaces this text.
+                string commandText = string.Format(innerInnerInnerText, "@ROLE0", string.Format(innerInnerText, "@ROLE0", "a0"));
 
                 // Builds one self-join per extra role so that only actions common to every role
                 // are returned. With two ids the loop runs once: the outer text filters
@@ -2063,9 +2069,10 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 System.Configuration.Configuration config = args[3] as System.Configuration.Configuration;
 
                 // The lists are parallel: entry i of each list forms one (resource, role, action)
-                // triple. If their lengths differ, nothing is deleted at all, rather than pairing
-                // the wrong entries.
-                if (resourceIDs.Count != roleGUIDs.Count || resourceIDs.Count != actionGUIDs.Count)
+                // triple. If a list is missing or their lengths differ, nothing is deleted at all,
+                // rather than pairing the wrong entries.
+                if (resourceIDs == null || roleGUIDs == null || actionGUIDs == null ||
+                    resourceIDs.Count != roleGUIDs.Count || resourceIDs.Count != actionGUIDs.Count)
                     return;
 
                 // Each triple is processed by calling the single-item worker directly on this same
@@ -2110,16 +2117,17 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 if (args == null || args.Length != 4)
                     return;
 
-                string resourceID = args[0].ToString();
-                string roleGUID = args[1].ToString();
-                string actionGUID = args[2].ToString();
                 System.Configuration.Configuration config = args[3] as System.Configuration.Configuration;
-                // The resource id is "root|extension" or "root|extension|type". ExecuteCommand
-                // adds @RESOURCE_TYPE only when the third part is present.
-                string[] resId = resourceID.Split('|');
 
                 try
                 {
+                    string resourceID = args[0].ToString();
+                    string roleGUID = args[1].ToString();
+                    string actionGUID = args[2].ToString();
+                    // The resource id is "root|extension" or "root|extension|type". ExecuteCommand
+                    // adds @RESOURCE_TYPE only when the third part is present.
+                    string[] resId = resourceID.Split('|');
+
                     using (SqlConnection cn = new SqlConnection(CONNECTION))
                     {
                         cn.Open();
@@ -2178,8 +2186,9 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 System.Configuration.Configuration config = args[3] as System.Configuration.Configuration;
 
                 // The lists are parallel, so index i picks one (resource, role, action) triple. A
-                // length mismatch skips the whole batch.
-                if (resourceIDs.Count != roleGUIDs.Count || resourceIDs.Count != actionGUIDs.Count)
+                // missing list or a length mismatch skips the whole batch.
+                if (resourceIDs == null || roleGUIDs == null || actionGUIDs == null ||
+                    resourceIDs.Count != roleGUIDs.Count || resourceIDs.Count != actionGUIDs.Count)
                     return;
 
                 for (int i = 0; i < resourceIDs.Count; i++)
@@ -2220,16 +2229,17 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 if (args == null || args.Length != 4)
                     return;
 
-                string resourceID = args[0].ToString();
-                string roleGUID = args[1].ToString();
-                string actionGUID = args[2].ToString();
                 System.Configuration.Configuration config = args[3] as System.Configuration.Configuration;
-                // The resource id is "root|extension" with an optional "|type". Only the root and
-                // extension go into the notification.
-                string[] resId = resourceID.Split('|');
 
                 try
                 {
+                    string resourceID = args[0].ToString();
+                    string roleGUID = args[1].ToString();
+                    string actionGUID = args[2].ToString();
+                    // The resource id is "root|extension" with an optional "|type". Only the root
+                    // and extension go into the notification.
+                    string[] resId = resourceID.Split('|');
+
                     using (SqlConnection cn = new SqlConnection(CONNECTION))
                     {
                         cn.Open();
@@ -2635,7 +2645,8 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                     if (domainname == "") directoryEntryWithPassword = new DirectoryEntry(string.Format("WinNT://{0}/{1}", machineName, username));
                     else directoryEntryWithPassword = new DirectoryEntry(string.Format("WinNT://{0}/{1}", domainname, username));
 
-                    directoryEntryWithPassword.Invoke("ChangePassword", new object[] { oldpassword, newpassword });
+                    using (directoryEntryWithPassword)
+                        directoryEntryWithPassword.Invoke("ChangePassword", new object[] { oldpassword, newpassword });
                 }
                 catch (Exception e)
                 {
@@ -3356,6 +3367,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                         users.Add(new UserGroup(sid, (string)r.Properties["samaccountname"][0], isGroupObject,
                                                 displayName, (string)domain));
                     }
+                    result.Dispose();
                     result = null;
                 }
                 entry.Dispose();
@@ -3428,11 +3440,11 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                                                                             principal.Name, group.Domain));
                         }
                     }
-                }
-                if (principalSearchResult != null) principalSearchResult.Dispose();
+                    if (principalSearchResult != null) principalSearchResult.Dispose();
 
-                if (groupPrincipal!=null) groupPrincipal.Dispose();
-                if (principalContext != null) principalContext.Dispose();
+                    if (groupPrincipal!=null) groupPrincipal.Dispose();
+                    if (principalContext != null) principalContext.Dispose();
+                }
 
                 return users;
             }
@@ -3994,7 +4006,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                             // though someone may have inserted some permissions directly in the SQL database
                             // we need only permissions that we know about
                             if (permissionIds.Contains(rolePolicy.Permissions[i]) || taskIds.Contains(rolePolicy.Permissions[i]))
-                                NotifyInsertPermissionForResourceAndOperation(resourceRoot.Root, resourceRoot.Extension, rolePolicy.Id, rolePolicy.Permissions[i], obligationsElem, null);
+                                NotifyInsertPermissionForResourceAndOperation(resourceRoot.Root, resourceRoot.Extension, rolePolicy.Id, rolePolicy.Permissions[i], obligationsElem, ConfigurationManager.GetCurrentServiceConfiguration());
                         }
                 }
 
@@ -4066,9 +4078,9 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 catch (Exception ex)
                 {
                     Trace.WriteLine(ex.Message);
-                    // A failed read returns null, not an empty list.
-                    // NotifiySyncronizeAllSubcribers iterates the result without a null check.
-                    return null;
+                    // A failed read returns the resources read so far, so the synchronization
+                    // still ends.
+                    return r;
                 }
                 return r;
             }

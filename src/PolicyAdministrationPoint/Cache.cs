@@ -299,8 +299,8 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
             }
             try {
                 SelectQuery selectQuery = new SelectQuery(inf);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(selectQuery);
-                return searcher.Get();
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(selectQuery))
+                    return searcher.Get();
             }
             finally {
                 if (IWTrace.IsExitEnabled) {

@@ -334,7 +334,7 @@ namespace System.DirectoryServices
 		}
 	}
 
-	public class SearchResultCollection : IEnumerable
+	public class SearchResultCollection : IEnumerable, IDisposable
 	{
 		readonly List<SearchResult> results;
 
@@ -346,6 +346,10 @@ namespace System.DirectoryServices
 		public IEnumerator GetEnumerator()
 		{
 			return results.GetEnumerator();
+		}
+
+		public void Dispose()
+		{
 		}
 	}
 }

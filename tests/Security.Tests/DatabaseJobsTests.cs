@@ -174,7 +174,9 @@ namespace MinoTia.Security.Authorization.Tests
             string resource = Unique("root") + "|" + Unique("ext");
             pap.InsertResource(resource, "Domain");
 
+            string other = Unique("root") + "|" + Unique("ext");
             pap.GrantPermission(resource, task, role);
+            pap.GrantPermission(other, task, role);
             Assert.Equal(new[] { task }, Permissions(pap.GetPolicy(resource + "|Domain"), role));
             Role_Resource bulk = pap.GetBulkPolicies(resource + "|Domain").Single();
             Assert.Equal(resource, bulk.Root + "|" + bulk.Extension);
@@ -184,6 +186,10 @@ namespace MinoTia.Security.Authorization.Tests
             pap.RevokePermission(resource, taskName, role);
             Assert.Empty(pap.GetPolicy(resource + "|Domain"));
             Assert.Empty(pap.GetConnectedRolesAndOperations(resource));
+            // the same action on another resource keeps its grant, also when the revoke finds none
+            Assert.Equal(new[] { task }, Permissions(pap.GetPolicy(other + "|"), role));
+            pap.RevokePermission(resource, taskName, role);
+            Assert.Equal(new[] { task }, Permissions(pap.GetPolicy(other + "|"), role));
         }
 
         [Fact]
@@ -279,6 +285,21 @@ namespace MinoTia.Security.Authorization.Tests
             pap.InsertPermissionsForResourcesAndOperations(L(r1, r2), L(role, role), L(op, op));
             pap.DeletePermissionsForResourcesAndOperations(L(r1, r2), L(role, role), L(op));
             Assert.Equal(2, pap.GetBulkPolicies(r1 + "," + r2).Count);
+        }
+
+        [Fact]
+        public void NullIdsOrListsInTheThreadedCallsChangeNothingAndTheServiceGoesOn()
+        {
+            string op = pap.AddOperation(Unique("op"), "");
+            string role = pap.AddRole(Unique("role"), "");
+            string r1 = Unique("root") + "|x";
+
+            pap.InsertPermissionForResourceAndOperation(null, role, op);
+            pap.DeletePermissionForResourceAndOperation(r1, null, op);
+            pap.InsertPermissionsForResourcesAndOperations(null, L(role), L(op));
+            pap.DeletePermissionsForResourcesAndOperations(L(r1), L(role), null);
+            pap.InsertPermissionsForResourcesAndOperations(L(r1), L(role), L(op));
+            Assert.Equal(new[] { op }, Permissions(pap.GetPolicy(r1 + "|"), role));
         }
 
         [Fact]
