@@ -1407,7 +1407,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                             cmd.CommandType = CommandType.StoredProcedure;
                             cmd.CommandText = "GET_ACTIONS_BY_RESOURCE_TYPE";
                             // With a null or empty type, @RESOURCE_TYPE is not sent at all, and
-                            // the procedure's default applies. NotifiySyncronizeAllSubcribers
+                            // the procedure's default applies. NotifySyncronizeAllSubscribers
                             // relies on this to get every action.
                             if (!string.IsNullOrEmpty(resourceType))
                             {
@@ -1852,7 +1852,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
             if (IWTrace.IsEntryEnabled) IWTrace.Entry(MethodBase.GetCurrentMethod(), startTime);
             try
             {
-                NotifiySyncronizeAllSubcribers(subscriptionIds);
+                NotifySyncronizeAllSubscribers(subscriptionIds);
             }
             finally
             {
@@ -3922,7 +3922,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
             }
         }
 
-        private void NotifiySyncronizeAllSubcribers(List<string> subscriptionIds)
+        private void NotifySyncronizeAllSubscribers(List<string> subscriptionIds)
         {
             DateTime startTime = DateTime.UtcNow;
             if (IWTrace.IsEntryEnabled) IWTrace.Entry(MethodBase.GetCurrentMethod(), startTime);
@@ -3992,7 +3992,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
 
                 // a policy is composed from resource + operation + role
                 // get resource roots
-                List<Resource> resourceRoots = GET_RESOURCES();
+                List<Resource> resourceRoots = GetResources();
 
                 // Policies are replayed per resource as a "root|extension|type" id, which is the
                 // three-part form GetPolicy requires.
@@ -4012,7 +4012,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
 
                 sw.Stop();
 
-                Debug.WriteLine(string.Format("NotifiySyncronizeAllSubcribers: {0} ", sw.Elapsed));
+                Debug.WriteLine(string.Format("NotifySyncronizeAllSubscribers: {0} ", sw.Elapsed));
             }
             finally
             {
@@ -4043,7 +4043,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
             }
         }
 
-        private List<Resource> GET_RESOURCES()
+        private List<Resource> GetResources()
         {
             DateTime startTime = DateTime.UtcNow;
             if (IWTrace.IsEntryEnabled) IWTrace.Entry(MethodBase.GetCurrentMethod(), startTime);
