@@ -1121,7 +1121,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 string db = ConfigurationManager.AppSettings["db"];
 
                 // build command_text
-                string innerInnerInnerText = @"USE " + db + @"
+                string selectText = @"USE " + db + @"
                           SELECT a.ACTION_ID, act.[NAME], act.[DESCRIPTION], act.IS_GROUP
 	                      FROM [ACTION_GROUP] a
 	                      INNER JOIN {1} 
@@ -1130,11 +1130,11 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 // {0} is the parameter name of the role whose actions are joined in, and {1} is
                 // the alias reused in the ON clause. The alias must differ per pass ("a" + i), or
                 // the joined subqueries would collide.
-                string innerInnerText = @"(SELECT ACTION_ID FROM ACTION_GROUP WHERE GROUP_ID = {0}) 
+                string joinText = @"(SELECT ACTION_ID FROM ACTION_GROUP WHERE GROUP_ID = {0}) 
                             AS {1} ON a.ACTION_ID = {1}.ACTION_ID";
                 // A single role is joined with itself, so its own actions come back; with more
                 // roles the loop below replaces this text.
-                string commandText = string.Format(innerInnerInnerText, "@ROLE0", string.Format(innerInnerText, "@ROLE0", "a0"));
+                string commandText = string.Format(selectText, "@ROLE0", string.Format(joinText, "@ROLE0", "a0"));
 
                 // Builds one self-join per extra role so that only actions common to every role
                 // are returned. With two ids the loop runs once: the outer text filters
@@ -1145,9 +1145,9 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 // be the sole format item left after the first pass.
                 for (int i = 0; i < roleIds.Length - 1; i++)
                     if (i == 0)
-                        commandText = string.Format(innerInnerInnerText, "@ROLE" + i, string.Format(innerInnerText, "@ROLE" + (i + 1), "a" + i) + (roleIds.Length > (i + 2) ? " INNER JOIN {0} " : ""));
+                        commandText = string.Format(selectText, "@ROLE" + i, string.Format(joinText, "@ROLE" + (i + 1), "a" + i) + (roleIds.Length > (i + 2) ? " INNER JOIN {0} " : ""));
                     else
-                        commandText = string.Format(commandText, string.Format(innerInnerText, "@ROLE" + (i + 1), "a" + i) + (roleIds.Length > (i + 2) ? " INNER JOIN {0} " : ""));
+                        commandText = string.Format(commandText, string.Format(joinText, "@ROLE" + (i + 1), "a" + i) + (roleIds.Length > (i + 2) ? " INNER JOIN {0} " : ""));
 
                 try
                 {
@@ -1557,17 +1557,17 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                                         dict.Add(root + extension, rr);
                                     }
 
-                                    Role_Resource r_r = dict[root + extension];
+                                    Role_Resource roleResource = dict[root + extension];
                                     // Roles are found by a linear scan within each resource, which
                                     // costs time proportional to the number of roles per resource
                                     // for every row.
-                                    Role role0 = r_r.RoleList.Find(delegate(Role r0) { return new Guid(r0.Id) == roleGuid; });
-                                    if (role0 == null)
+                                    Role role = roleResource.RoleList.Find(delegate(Role existing) { return new Guid(existing.Id) == roleGuid; });
+                                    if (role == null)
                                     {
-                                        role0 = new Role(roleGuid.ToString(), r.GetString(2), "");
-                                        r_r.RoleList.Add(role0);
+                                        role = new Role(roleGuid.ToString(), r.GetString(2), "");
+                                        roleResource.RoleList.Add(role);
                                     }
-                                    role0.Permissions.Add(r.GetGuid(3).ToString());
+                                    role.Permissions.Add(r.GetGuid(3).ToString());
                                 }
                             }
                         }
@@ -2484,11 +2484,11 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 else // no user role provided
                 {
                     // get alternative role
-                    Role roleFullName = GetRoleByName(roleName);
+                    Role roleByName = GetRoleByName(roleName);
 
                     // When no role with this name exists, a new role is created and assigned to
                     // the caller's SID before the grant.
-                    if (roleFullName == null || string.IsNullOrEmpty(roleFullName.Id))
+                    if (roleByName == null || string.IsNullOrEmpty(roleByName.Id))
                     {
                         // create role, since it's non-existent here
                         string id = Guid.NewGuid().ToString();
@@ -2508,8 +2508,8 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                     }
                     else // a role with that name already exists
                     {
-                        roleId = roleFullName.Id;
-                        userRole = roleFullName;
+                        roleId = roleByName.Id;
+                        userRole = roleByName;
                     }
 
                     try

@@ -80,16 +80,16 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 }
                 isLoaded = true;
             }
-            catch (Exception load) {
+            catch (Exception ex) {
                 try {
-                    System.Diagnostics.Trace.WriteLine(string.Format("\r\n{0}: {1}\r\n{2}", load.GetType(), load.Message, load.StackTrace));
+                    System.Diagnostics.Trace.WriteLine(string.Format("\r\n{0}: {1}\r\n{2}", ex.GetType(), ex.Message, ex.StackTrace));
                 }
                 catch {
                 }
                 // On failure isLoaded is cleared, but domains keeps whatever value it had before
                 // this call.
                 isLoaded = false;
-                throw load;
+                throw ex;
             }
             finally {
                 if (IWTrace.IsExitEnabled) {
@@ -271,8 +271,8 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 try
                 {
                 Forest forest = Forest.GetCurrentForest();
-				DomainCollection domain = forest.Domains;
-                foreach (Domain d in domain)
+				DomainCollection forestDomains = forest.Domains;
+                foreach (Domain d in forestDomains)
                     domains.Add(d.Name);
                 }
                 catch { }
@@ -289,16 +289,16 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
             }
         }
         /// <summary>
-        /// inf is a management query string; the collection is fetched from the default scope.
+        /// query is a management query string; the collection is fetched from the default scope.
         /// </summary>
-        private static ManagementObjectCollection GetInfo(string inf)
+        private static ManagementObjectCollection GetInfo(string query)
         {
             DateTime startTime = DateTime.UtcNow;
             if (IWTrace.IsEntryEnabled) {
                 IWTrace.Entry(System.Reflection.MethodBase.GetCurrentMethod(), startTime);
             }
             try {
-                SelectQuery selectQuery = new SelectQuery(inf);
+                SelectQuery selectQuery = new SelectQuery(query);
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(selectQuery))
                     return searcher.Get();
             }
