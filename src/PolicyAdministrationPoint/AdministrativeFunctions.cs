@@ -1872,7 +1872,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 // The cast assumes the manager returned for this configuration is backed by
                 // MemoryStorageAdapter. Any other storage adapter makes this cast throw
                 // InvalidCastException.
-                List<MinoTia.WSEventing.Common.Subscription> l = (List<MinoTia.WSEventing.Common.Subscription>)((SubscriptionManagerService<MemoryStorageAdapter>)ms).ListSubscriptions();
+                List<MinoTia.WSEventing.Common.Subscription> l = ((SubscriptionManagerService<MemoryStorageAdapter>)ms).ListSubscriptions();
                 List<Subscription> r = new List<Subscription>();
                 foreach (MinoTia.WSEventing.Common.Subscription element in l)
                 {
@@ -3299,9 +3299,8 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                         ps.QueryFilter = user;
                         using (PrincipalSearchResult<System.DirectoryServices.AccountManagement.Principal> r = ps.FindAll())
                         {
-                            foreach (System.DirectoryServices.AccountManagement.Principal pr in r)
+                            foreach (System.DirectoryServices.AccountManagement.Principal p in r)
                             {
-                                System.DirectoryServices.AccountManagement.Principal p = pr;
                                 if (p.SamAccountName.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) >= 0)
                                     users.Add(new UserGroup(p.Sid.ToString(), p.SamAccountName, false,
                                                             p.Name, Environment.MachineName));
@@ -3314,9 +3313,8 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                         ps.QueryFilter = group;
                         using (PrincipalSearchResult<System.DirectoryServices.AccountManagement.Principal> r = ps.FindAll())
                         {
-                            foreach (System.DirectoryServices.AccountManagement.Principal pr in r)
+                            foreach (System.DirectoryServices.AccountManagement.Principal p in r)
                             {
-                                System.DirectoryServices.AccountManagement.Principal p = pr;
                                 if (p.Name.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) >= 0)
                                     users.Add(new UserGroup(p.Sid.ToString(), p.SamAccountName, true,
                                                             p.Name, Environment.MachineName));
@@ -3365,7 +3363,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                             displayName = (string)r.Properties["displayName"][0];
 
                         users.Add(new UserGroup(sid, (string)r.Properties["samaccountname"][0], isGroupObject,
-                                                displayName, (string)domain));
+                                                displayName, domain));
                     }
                     result.Dispose();
                     result = null;
@@ -4032,8 +4030,8 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 string[] attrs = new string[subscriptionIds.Count * 2];
                 for (int i = 0; i < subscriptionIds.Count; i++)
                 {
-                    attrs[(i + 1) * 2 - 2] = "urn:minotia.ro:security:authorization:endpointid";
-                    attrs[(i + 1) * 2 - 1] = subscriptionIds[i];
+                    attrs[i * 2] = "urn:minotia.ro:security:authorization:endpointid";
+                    attrs[i * 2 + 1] = subscriptionIds[i];
                 }
                 return attrs;
             }
