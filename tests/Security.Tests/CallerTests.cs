@@ -8,7 +8,7 @@ using Xunit;
 namespace MinoTia.Security.Authorization.Tests
 {
     /// <summary>
-    /// Job 10: the caller's own view, from the claims of the sign-in stand-in. The default host's
+    /// The caller's own view, from the claims of the sign-in stand-in. The default host's
     /// caller is the local user alice, in the domain contoso.test, a super user.
     /// </summary>
     [Collection("host")]

@@ -9,7 +9,8 @@ using Xunit;
 namespace MinoTia.Security.Authorization.Tests
 {
     /// <summary>
-    /// Jobs 11 and 12 on the directory stand-in's data (stubs/DirectoryServices/DirectoryData.xml).
+    /// Directory lookups and password changes on the directory stand-in's data
+    /// (stubs/DirectoryServices/DirectoryData.xml).
     /// </summary>
     [Collection("host")]
     public class DirectoryTests
@@ -28,7 +29,7 @@ namespace MinoTia.Security.Authorization.Tests
         }
 
         [Fact]
-        public void DirectoryJobsAnswerFromTheForest()
+        public void DirectoryLookupsAnswerFromTheForest()
         {
             pap.RefreshCache();
             Assert.Equal(new[] { "contoso.test", "emea.contoso.test" }, pap.GetDomains());

@@ -6,7 +6,7 @@ using Xunit;
 namespace MinoTia.Security.Authorization.Tests
 {
     /// <summary>
-    /// Job 1: the host opens both endpoints on loopback, with the database and the directory behind
+    /// The host opens both endpoints on loopback, with the database and the directory behind
     /// the PAP.
     /// </summary>
     [Collection("host")]

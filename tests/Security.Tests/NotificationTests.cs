@@ -17,7 +17,7 @@ using Xunit;
 namespace MinoTia.Security.Authorization.Tests
 {
     /// <summary>
-    /// Job 9: a decision point (an HttpListener on loopback) subscribes at the subscription manager,
+    /// A decision point (an HttpListener on loopback) subscribes at the subscription manager,
     /// receives each change as a XACML 2.0 policy, is listed by GetSubscriptions and is replayed
     /// everything by SyncronizeAllSubscribers; and the rules these rest on.
     /// </summary>

@@ -8,15 +8,15 @@ using Xunit;
 namespace MinoTia.Security.Authorization.Tests
 {
     /// <summary>
-    /// Jobs 2 to 8 (roles, operations, tasks, entity types, members, permissions, bulk permissions)
-    /// through the running host on the MariaDB stand-in, and the rules they rest on.
+    /// Roles, operations, tasks, entity types, members, permissions and bulk permissions through
+    /// the running host on the MariaDB stand-in, and the rules they rest on.
     /// </summary>
     [Collection("host")]
-    public class DatabaseJobsTests
+    public class DatabaseTests
     {
         private readonly IAdministrativeFunctions pap;
 
-        public DatabaseJobsTests(HostFixture fixture)
+        public DatabaseTests(HostFixture fixture)
         {
             pap = fixture.Host.Pap;
         }
