@@ -3989,14 +3989,14 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                 }
 
                 // a policy is composed from resource + operation + role
-                // get resource roots
-                List<Resource> resourceRoots = GetResources();
+                // get the resources
+                List<Resource> resources = GetResources();
 
                 // Policies are replayed per resource as a "root|extension|type" id, which is the
                 // three-part form GetPolicy requires.
-                foreach (Resource resourceRoot in resourceRoots)
+                foreach (Resource resource in resources)
                 {
-                    List<Role> rolePolicies = GetPolicy(resourceRoot.Root + "|" + resourceRoot.Extension + "|" + resourceRoot.Type);
+                    List<Role> rolePolicies = GetPolicy(resource.Root + "|" + resource.Extension + "|" + resource.Type);
                     foreach (Role rolePolicy in rolePolicies)
                         for (int i = 0; i < rolePolicy.Permissions.Count; i++)
                         {
@@ -4004,7 +4004,7 @@ namespace MinoTia.Security.Authorization.PolicyAdministrationPoint
                             // though someone may have inserted some permissions directly in the SQL database
                             // we need only permissions that we know about
                             if (permissionIds.Contains(rolePolicy.Permissions[i]) || taskIds.Contains(rolePolicy.Permissions[i]))
-                                NotifyInsertPermissionForResourceAndOperation(resourceRoot.Root, resourceRoot.Extension, rolePolicy.Id, rolePolicy.Permissions[i], obligationsElem, ConfigurationManager.GetCurrentServiceConfiguration());
+                                NotifyInsertPermissionForResourceAndOperation(resource.Root, resource.Extension, rolePolicy.Id, rolePolicy.Permissions[i], obligationsElem, ConfigurationManager.GetCurrentServiceConfiguration());
                         }
                 }
 
