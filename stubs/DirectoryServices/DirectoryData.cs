@@ -1,7 +1,7 @@
 // Stand-in for Active Directory and the local machine's account store: the data behind the
 // System.DirectoryServices, .ActiveDirectory and .AccountManagement stand-ins, read from
-// DirectoryData.xml (or the file that appSetting "DirectoryDataFile" names). Password changes
-// are kept in memory for the life of the process.
+// DirectoryData.xml beside the assembly. Password changes are kept in memory for the life of the
+// process.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -22,11 +22,7 @@ namespace System.DirectoryServices
 
 		static DirectoryData()
 		{
-			string file = Configuration.ConfigurationManager.AppSettings["DirectoryDataFile"];
-			if (string.IsNullOrEmpty(file))
-				file = Path.Combine(Path.GetDirectoryName(typeof(DirectoryData).Assembly.Location), "DirectoryData.xml");
-			else
-				file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+			string file = Path.Combine(Path.GetDirectoryName(typeof(DirectoryData).Assembly.Location), "DirectoryData.xml");
 			XElement root = XDocument.Load(file).Root;
 			XElement rule = root.Element("passwordRule");
 			MinPasswordLength = (int?)rule?.Attribute("minLength") ?? 0;
@@ -117,7 +113,6 @@ namespace System.DirectoryServices
 			{
 				DirectoryObject o = new DirectoryObject
 				{
-					Store = this,
 					IsGroup = e.Name == "group",
 					Sid = (string)e.Attribute("sid"),
 					Account = (string)e.Attribute("name"),
@@ -157,7 +152,6 @@ namespace System.DirectoryServices
 	/// </summary>
 	internal class DirectoryObject
 	{
-		internal DirectoryStore Store;
 		internal bool IsGroup;
 		internal string Sid;
 		internal string Account;

@@ -11,8 +11,6 @@ namespace Lagash.Xacml.Core.Policy
     /// </summary>
     public class PolicyDocumentReadWrite
     {
-        private readonly XacmlVersion version;
-
         /// <summary>
         /// Prefix to namespace URI; the entry for "" is the namespace of every element written.
         /// </summary>
@@ -22,7 +20,6 @@ namespace Lagash.Xacml.Core.Policy
 
         public PolicyDocumentReadWrite(XacmlVersion schemaVersion)
         {
-            version = schemaVersion;
             Namespaces = new Hashtable();
         }
 

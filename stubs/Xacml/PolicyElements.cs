@@ -175,13 +175,11 @@ namespace Lagash.Xacml.Core.Policy
     public abstract class TargetItemsBaseReadWrite
     {
         internal readonly string ElementName;
-        internal readonly bool AnyItem;
         internal readonly TargetItemReadWriteCollection ItemsList;
 
-        protected TargetItemsBaseReadWrite(string elementName, bool anyItem, TargetItemReadWriteCollection items)
+        protected TargetItemsBaseReadWrite(string elementName, TargetItemReadWriteCollection items)
         {
             ElementName = elementName;
-            AnyItem = anyItem;
             ItemsList = items;
         }
     }
@@ -189,7 +187,7 @@ namespace Lagash.Xacml.Core.Policy
     public class SubjectsElementReadWrite : TargetItemsBaseReadWrite
     {
         public SubjectsElementReadWrite(bool anyItem, TargetItemReadWriteCollection items, XacmlVersion schemaVersion)
-            : base("Subjects", anyItem, items)
+            : base("Subjects", items)
         {
         }
     }
@@ -197,7 +195,7 @@ namespace Lagash.Xacml.Core.Policy
     public class ResourcesElementReadWrite : TargetItemsBaseReadWrite
     {
         public ResourcesElementReadWrite(bool anyItem, TargetItemReadWriteCollection items, XacmlVersion schemaVersion)
-            : base("Resources", anyItem, items)
+            : base("Resources", items)
         {
         }
     }
@@ -205,7 +203,7 @@ namespace Lagash.Xacml.Core.Policy
     public class ActionsElementReadWrite : TargetItemsBaseReadWrite
     {
         public ActionsElementReadWrite(bool anyItem, TargetItemReadWriteCollection items, XacmlVersion schemaVersion)
-            : base("Actions", anyItem, items)
+            : base("Actions", items)
         {
         }
     }
